@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using Oblerel.Framework.Core.Sms;
+using BrabeRio.CSRedis.Interface;
+using Newtonsoft.Json;
+using BrabeRio.Core;
+using BrabeRio.Extend;
+using BrabeRio.ConfigBase;
+
+namespace BrabeRio.ApiAuthorization.Unity;
+
+public static class Tool
+{
+   /// <summary>
+   /// Posts the content with an empty @-mention list and returns the raw response body.
+   /// </summary>
+   public static string WechatContentPost(string key,string content)
+   {
+      string url = "http://monitor.example/api/message/wechaty/type/slient";
+      var at = new List<object>();
+      var data = new
+      {
+         content = content,
+         key = key,
+         at = at,
+         c = "telvodex"
+      };
+
+      var s = WebHelper.PostWithJson(url,JsonConvert.SerializeObject(data),System.Text.Encoding.UTF8,System.Text.Encoding.UTF8);
+      return s;
+   }
+
+
+   
+   
+}
