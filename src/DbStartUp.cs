@@ -151,6 +151,11 @@ namespace BrabeRio.ApiAuthorization
                 options.UseMySql(ConfigurationHelper.GetConnectionString(ServiceConstString.VisionCenterDbName, ServiceConstString.DBCenterKey,"0"), ServerVersion.AutoDetect(ConfigurationHelper.GetConnectionString(ServiceConstString.VisionCenterDbName, ServiceConstString.DBCenterKey, "0"))),ServiceLifetime.Scoped, ServiceLifetime.Scoped);
             
             services.RegisterDbContext<VisionCenterContext,VisionCenterDbContextLocator>();
+
+            services.AddDbContext<AIVisionMainDbContext>(options =>
+                options.UseMySql(ConfigurationHelper.GetConnectionString(ServiceConstString.AIDbName, ServiceConstString.AIDbKey,"0"), ServerVersion.AutoDetect(ConfigurationHelper.GetConnectionString(ServiceConstString.AIDbName, ServiceConstString.AIDbKey, "0"))),ServiceLifetime.Scoped, ServiceLifetime.Scoped);
+
+            services.RegisterDbContext<AIVisionMainDbContext,AIVisionMainDbContextLocator>();
             
             //注册分表服务
             services.AddScoped<IShardStrategy, HashShardStrategy>();
@@ -173,7 +178,7 @@ namespace BrabeRio.ApiAuthorization
             {
                 // Development and Staging serve documents under api-docs/, while production serves
                 // them under swagger/, so the endpoint paths differ between the two branches.
-                SwaggerDocumentationPipeline.Mount(app, swaggerRouteTemplate: "api-docs/{documentName}/swagger.json", sortTag: "api-docs", rootStartupName: nameof(DbStartUp), overrideSwaggerJsonRoutes: false, configureSwaggerUi: c =>
+                SwaggerDocumentationPipeline.Mount(app, jsonRoute: "api-docs/{documentName}/swagger.json", uiPrefix: "api-docs", owner: nameof(DbStartUp), explicitEntry: false, configureUi: c =>
                 {
                     c.SwaggerEndpoint("/api-docs/v1/swagger.json", "BrabeRio API v1");
                     
@@ -213,7 +218,7 @@ namespace BrabeRio.ApiAuthorization
             var enableProdValue = SwaggerAuthConfiguration.GetValue("EnableSwaggerInProduction", configuration);
             if (enableProdValue != null && enableProdValue.ConvertToBoolean())
             {
-                SwaggerDocumentationPipeline.Mount(app, swaggerRouteTemplate: "swagger/{documentName}/swagger.json", sortTag: "api-docs", rootStartupName: nameof(DbStartUp), overrideSwaggerJsonRoutes: false, configureSwaggerUi: c =>
+                SwaggerDocumentationPipeline.Mount(app, jsonRoute: "swagger/{documentName}/swagger.json", uiPrefix: "api-docs", owner: nameof(DbStartUp), explicitEntry: false, configureUi: c =>
                 {
                     c.SwaggerEndpoint("/swagger/v1/swagger.json", "BrabeRio API v1");
                 });

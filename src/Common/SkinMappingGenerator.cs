@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading.Tasks;
 using BrabeRio.ApiAuthorization.Entities;
 using BrabeRio.ApiAuthorization.Interface;
-using BrabeRio.CSDataBase.Interface;
 using BrabeRio.Core.DependencyInjection;
 using BrabeRio.Log.Manager;
 

@@ -1,5 +1,4 @@
 using BrabeRio.ApiAuthorization.Common.Exception;
-using BrabeRio.ApiAuthorization.Extend.ManagerExtend;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;

@@ -14,7 +14,7 @@ namespace BrabeRio.ApiAuthorization.Filter;
 /// 登录过滤器
 /// </summary>
 [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-public class LoginAttribute : Attribute, IActionFilter, IScoped
+public class LoginAttribute : System.Attribute, IActionFilter, IScoped
 {
     /// <summary>
     /// Current

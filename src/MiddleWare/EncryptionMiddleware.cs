@@ -63,7 +63,7 @@ namespace BrabeRio.ApiAuthorization.MiddleWare
                         string body = await reader.ReadToEndAsync();
                         if (!string.IsNullOrEmpty(body))
                         {
-                            body = await EncryptionAesHelper.AESDecrypt(body, "YOUR_AES_SECRET_KEY", "YOUR_AES_IV");
+                            body = await AESDecrypt(body, "YOUR_AES_SECRET_KEY", "YOUR_AES_IV");
                             if (string.IsNullOrEmpty(body))
                             {
                                 throw new WebEncryptionException("验证失败");

@@ -2,7 +2,6 @@
 using System;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Caching.Memory;
-using TelvodexFramework.DataBase.Interface;
 using BrabeRio.ApiAuthorization.DbContextLocator;
 using BrabeRio.ApiAuthorization.Interface;
 using BrabeRio.ConfigBase;

@@ -34,6 +34,8 @@ namespace BrabeRio.ApiAuthorization.Repositories
                     ShardStrategyTypeEnum.HashDataBaseIndex => ConfigurationHelper.GetConnectionString(
                         HashShardStrategy.GetVisionAdDataBaseByIndex(shardStrategyIdentity), ServiceConstString.DBCenterKey,
                         "0"),
+                    ShardStrategyTypeEnum.MD5Hash2 => ConfigurationHelper.GetConnectionString(
+                        HashShardStrategy.GetVisionAdImei2(shardStrategyIdentity), ServiceConstString.DBCenterKey, "0"),
                     ShardStrategyTypeEnum.HashYearDataBaseMemberNumber => ConfigurationHelper.GetConnectionString(GetMemberNumberShardNo(shardStrategyIdentity), ServiceConstString.DBCenterKey,
                         "0"),
                     _ => throw new ArgumentOutOfRangeException(nameof(shardStrategyTypeEnum))

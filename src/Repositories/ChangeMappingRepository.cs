@@ -2,7 +2,6 @@ using BrabeRio.ApiAuthorization.DbContextLocator;
 using BrabeRio.ApiAuthorization.Entities;
 using BrabeRio.ApiAuthorization.Interface;
 using BrabeRio.Core.DependencyInjection;
-using BrabeRio.CSDataBase.Interface;
 
 namespace BrabeRio.ApiAuthorization.Repositories;
 

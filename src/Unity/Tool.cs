@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Oblerel.Framework.Core.Sms;
 using BrabeRio.CSRedis.Interface;
 using Newtonsoft.Json;
 using BrabeRio.Core;

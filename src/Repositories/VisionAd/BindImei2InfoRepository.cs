@@ -6,13 +6,10 @@ using System.Linq.Expressions;
 using BrabeRio.ApiAuthorization.DbContextLocator;
 using BrabeRio.ApiAuthorization.Entities;
 using BrabeRio.ApiAuthorization.Entities.VisionAD;
-using BrabeRio.ApiAuthorization.Services;
 using BrabeRio.Core.Database;
 using BrabeRio.Core.DependencyInjection;
 using BrabeRio.CSDataBase;
 using BrabeRio.CSDataBase.BaseEntities;
-using BrabeRio.CSDataBase.Interface;
-using BrabeRio.Tools.Extensions;
 
 namespace BrabeRio.ApiAuthorization.Repositories.VisionAd
 {

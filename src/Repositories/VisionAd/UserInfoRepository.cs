@@ -1,7 +1,6 @@
 using BrabeRio.ApiAuthorization.DbContextLocator;
 using BrabeRio.ApiAuthorization.Entities;
 using BrabeRio.ApiAuthorization.Entities.VisionUser;
-using BrabeRio.ApiAuthorization.Services;
 using BrabeRio.Core.Database;
 using BrabeRio.Core.DependencyInjection;
 using BrabeRio.CSDataBase;
@@ -10,9 +9,7 @@ using BrabeRio.CSDataBase.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Caching.Memory;
-using BrabeRio.CSDataBase.Interface;
 using BrabeRio.Log.Manager;
-using BrabeRio.Tools.Extensions;
 
 
 namespace BrabeRio.ApiAuthorization.Repositories.VisionAd
@@ -31,6 +28,7 @@ namespace BrabeRio.ApiAuthorization.Repositories.VisionAd
         {
             this.MemorySlidingExpiration = TimeSpan.FromMinutes(5);
             this.RedisSlidingExpiration = TimeSpan.FromMinutes(5);
+            this.DbConnectionFunc = DbConnectionFunc1;
         }
 
         private string DbConnectionFunc1(object shardStrategyIdentity, ShardStrategyTypeEnum shardStrategyTypeEnum)
