@@ -41,6 +41,12 @@ app.Use((context, next) =>
     context.Features.Get<IHttpBodyControlFeature>()!.AllowSynchronousIO = true;
     return next(context);
 });
+startup.Configure(app, app.Environment);
+app.UseStaticFiles();
+app.UseChangeSkin();
+app.UseAuthentication();
+app.UseChangeSkinCore();
+app.UseRouting();
 // Exceptions thrown outside MVC (the decryption middleware's) end as ResultInfo JSON.
 app.UseExceptionHandler(error => error.Run(context =>
 {
@@ -48,12 +54,6 @@ app.UseExceptionHandler(error => error.Run(context =>
     context.Response.ContentType = "application/json";
     return context.Response.WriteAsync(JsonConvert.SerializeObject(ResultInfo.Fail(ErrorType.SystemError, exception?.Message ?? string.Empty)));
 }));
-startup.Configure(app, app.Environment);
-app.UseStaticFiles();
-app.UseChangeSkin();
-app.UseAuthentication();
-app.UseChangeSkinCore();
-app.UseRouting();
 app.UseHttpContextMiddleware();
 app.MapControllers();
 app.Run();

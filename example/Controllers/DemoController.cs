@@ -29,7 +29,8 @@ public class DemoController : ControllerBase
 
     [HttpPost("force")]
     [EncryptionForce]
-    public ResultInfo Force([FromBody] EchoRequest request) => ResultInfo.Success(request);
+    public ResultInfo Force([FromBody] EchoRequest request) =>
+        ResultInfo.Success(new { request, appId = HttpContext.Items["EncryptionAppId"] });
 
     [HttpPost("ignore")]
     [EncryptionIgnore]

@@ -91,7 +91,7 @@ namespace BrabeRio.ApiAuthorization.Attribute
                 // The status is set before throwing so the 400 holds even if the exception handler
                 // keeps the existing status.
                 context.HttpContext.Response.StatusCode= 400;
-                throw new BadRequestException("非法请求", ErrorType.SystemError);
+                throw new BadRequestException("非法请求", new { }, ErrorType.SystemError);
             }
 
             // Both headers must equal configuration exactly; the Md5Key header is compared as
@@ -99,7 +99,7 @@ namespace BrabeRio.ApiAuthorization.Attribute
             if (!md5Key.Equals(_MD5Key) || !authorization.Equals(_authorization))
             {
                 context.HttpContext.Response.StatusCode = 400;
-                throw new BadRequestException("MD5错误", ErrorType.ParameterException);
+                throw new BadRequestException("MD5错误", new { }, ErrorType.ParameterException);
             }
             if (!string.IsNullOrEmpty(serverName))
             {
