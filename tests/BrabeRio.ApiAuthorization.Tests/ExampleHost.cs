@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
+using BrabeRio.ConfigBase;
 using BrabeRio.Core;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -8,6 +9,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
+using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -55,6 +57,20 @@ public sealed class ExampleHost : WebApplicationFactory<Program>
     }
 
     public static async Task<JObject> Json(HttpResponseMessage response) => JObject.Parse(await response.Content.ReadAsStringAsync());
+
+    /// <summary>Runs SQL with parameters on a database of the server entry that the settings name.</summary>
+    public static async Task<long> Sql(string database, string sql, params (string Name, object Value)[] parameters)
+    {
+        await using var connection = new MySqlConnection(ConfigurationHelper.GetConnectionString(database, "DBCenter", "0"));
+        await connection.OpenAsync();
+        await using var command = new MySqlCommand(sql, connection);
+        foreach (var (name, value) in parameters)
+        {
+            command.Parameters.AddWithValue(name, value);
+        }
+
+        return Convert.ToInt64(await command.ExecuteScalarAsync() ?? 0L);
+    }
 
     public static string Md5(string text) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(text)));
 
