@@ -1,3 +1,4 @@
+#nullable disable
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;

@@ -81,11 +81,11 @@ namespace BrabeRio.Core.Database
 
         private DbSet<TEntity> Set => Context.Set<TEntity>();
 
-        public TEntity? Get(Expression<Func<TEntity, bool>> predicate) => Set.FirstOrDefault(predicate);
+        public TEntity? Get(Expression<Func<TEntity, bool>> predicate) => Set.AsNoTracking().FirstOrDefault(predicate);
 
-        public Task<TEntity?> GetAsync(Expression<Func<TEntity, bool>> predicate) => Set.FirstOrDefaultAsync(predicate);
+        public Task<TEntity?> GetAsync(Expression<Func<TEntity, bool>> predicate) => Set.AsNoTracking().FirstOrDefaultAsync(predicate);
 
-        public Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate) => Set.Where(predicate).ToListAsync();
+        public Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate) => Set.AsNoTracking().Where(predicate).ToListAsync();
 
         public Task<bool> IsExistsAsync(Expression<Func<TEntity, bool>> predicate) => Set.AnyAsync(predicate);
 
