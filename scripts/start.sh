@@ -5,6 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/db.sh
 dotnet build BrabeRio.ApiAuthorization.slnx
-dotnet run --no-build --project stubs/WebhookStandIn -- --urls http://127.0.0.1:5080 &
-trap 'kill $! 2>/dev/null' EXIT
+dotnet stubs/WebhookStandIn/bin/Debug/net10.0/WebhookStandIn.dll --urls http://127.0.0.1:5080 &
+STAND_IN=$!
+trap 'kill $STAND_IN 2>/dev/null' EXIT
 dotnet run --no-build --project example -- --urls http://127.0.0.1:5000 --environment Development
