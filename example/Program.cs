@@ -1,5 +1,4 @@
 // Example host: does for the library what the maker's framework host does, and no more.
-using System.Security.Claims;
 using BrabeRio.ApiAuthorization;
 using BrabeRio.ApiAuthorization.Common;
 using BrabeRio.ApiAuthorization.MiddleWare;

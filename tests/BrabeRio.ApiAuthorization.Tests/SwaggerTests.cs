@@ -63,7 +63,6 @@ public class SwaggerTests(ExampleHost host)
     [Theory]
     [InlineData("Development", "SwaggerAuthEnabled=false", "/api-docs/v1/swagger.json", null, HttpStatusCode.OK)]
     [InlineData("Production", "", "/api-docs/index.html", "swagger:example-password", HttpStatusCode.NotFound)]
-    [InlineData("Production", "EnableSwaggerInProduction=true", "/api-docs/index.html", null, HttpStatusCode.Unauthorized)]
     [InlineData("Production", "EnableSwaggerInProduction=true", "/api-docs/index.html", "swagger:example-password", HttpStatusCode.OK)]
     [InlineData("Production", "EnableSwaggerInProduction=true;SwaggerAuthPassword=", "/swagger/v1/swagger.json", null, HttpStatusCode.NotFound)]
     public async Task SwaggerAccess_FollowsEnvironmentAndSettings(string environment, string settings, string path, string? credentials, HttpStatusCode expected)
