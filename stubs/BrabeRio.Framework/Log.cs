@@ -1,5 +1,5 @@
 // Stand-in for the maker's BrabeRio.Log (not served by any registry): each call is handed on to the
-// host's Microsoft.Extensions.Logging.
+// host's Microsoft.Extensions.Logging. Also BrabeRio.Extend's string ConvertToBoolean.
 using BrabeRio.Core;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
