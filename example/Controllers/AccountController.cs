@@ -1,5 +1,4 @@
 using System.Security.Claims;
-using BrabeRio.ApiAuthorization;
 using BrabeRio.ApiAuthorization.Account;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;

@@ -145,7 +145,7 @@ public class SkinTests(ExampleHost host)
         Assert.Equal("skinWarm", provider.GetSkinByToPath(provider.MapPathToSkin("skinWarm", "/api/demo/echo")!));
     }
 
-    private sealed class Document1(OpenApiDocument document) : ISwaggerProvider
+    private sealed class FixedDocument(OpenApiDocument document) : ISwaggerProvider
     {
         public OpenApiDocument GetSwagger(string documentName, string? host = null, string? basePath = null) => document;
     }
@@ -174,7 +174,7 @@ public class SkinTests(ExampleHost host)
         };
         using var scope = host.Services.CreateScope();
         var services = scope.ServiceProvider;
-        var generator = new SkinMappingGenerator(new Document1(document),
+        var generator = new SkinMappingGenerator(new FixedDocument(document),
             services.GetRequiredService<IBaseVisionCenterCacheRepository<ChangePathInfoEntity>>(),
             services.GetRequiredService<IBaseVisionCenterCacheRepository<ChangeFieldInfoEntity>>(),
             services.GetRequiredService<ISkinMappingProvider>(), services.GetRequiredService<IConfiguration>());

@@ -8,9 +8,7 @@ namespace TelvodexFramework.Redis.Provider
 {
     public enum When
     {
-        Always,
-        Exists,
-        NotExists
+        Always
     }
 }
 
@@ -45,11 +43,6 @@ namespace BrabeRio.CSRedis.Interface
 
         public bool StringSet(string key, string value, TimeSpan? expiry, When when)
         {
-            if ((when == When.Exists && !KeyExists(key)) || (when == When.NotExists && KeyExists(key)))
-            {
-                return false;
-            }
-
             cache.Set(key, Encoding.UTF8.GetBytes(value), new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = expiry });
             return true;
         }
