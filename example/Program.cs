@@ -7,7 +7,6 @@ using BrabeRio.Core.DependencyInjection;
 using BrabeRio.CSRedis.Interface;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Diagnostics;
-using Microsoft.AspNetCore.Http.Features;
 using Newtonsoft.Json;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -34,12 +33,6 @@ builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationSc
 var app = builder.Build();
 ServiceLocator.App.Services = app.Services;
 
-// The library's filters read request bodies synchronously.
-app.Use((context, next) =>
-{
-    context.Features.Get<IHttpBodyControlFeature>()!.AllowSynchronousIO = true;
-    return next(context);
-});
 startup.Configure(app, app.Environment);
 app.UseStaticFiles();
 app.UseChangeSkin();

@@ -22,6 +22,7 @@ using System.Text;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.Extensions.Caching.Distributed;
 
 namespace BrabeRio.ApiAuthorization.Attribute
 {
@@ -34,6 +35,10 @@ namespace BrabeRio.ApiAuthorization.Attribute
         private IHttpContextAccessor _httpContext;
         private AppCacheRepository _appCacheRepository;
         public const string SignContent = "SignContent";
+        /// <summary>
+        /// 时间戳（秒）与服务器时间允许的最大偏差
+        /// </summary>
+        private const long MaxTimestampSkewSeconds = 300;
 
         /// <summary>
         /// 是否需要验证签名
@@ -102,9 +107,9 @@ namespace BrabeRio.ApiAuthorization.Attribute
 
             long ts;
 
-            if (!long.TryParse(nv["ts"] ?? string.Empty, out ts))
+            if (!long.TryParse(nv["ts"] ?? string.Empty, out ts) || !IsFresh(ts))
             {
-                //客户端提供参数非法
+                //客户端提供参数非法或已过期
                 throw new BizException("(2)Privilege grant failed", new { }, ErrorType.AppAuthorizationFailed);
             }
 
@@ -170,7 +175,7 @@ namespace BrabeRio.ApiAuthorization.Attribute
                 if (request.Method.Equals("post", StringComparison.OrdinalIgnoreCase))
                 {
                     if (_log.IsDebugEnabled || Debug)
-                        if (request.Body.Length > 0)
+                        if (request.Body.CanSeek && request.Body.Length > 0)
                         {
                             //请求流的长度大于0才正常获取数据
 
@@ -193,7 +198,7 @@ namespace BrabeRio.ApiAuthorization.Attribute
                         }
                         else
                         {
-                            //在Swagger等其他地方调用接口时
+                            //未缓冲的请求流，或在Swagger等其他地方调用接口时
                             srcParams = string.Empty;
                         }
                     
@@ -256,7 +261,7 @@ namespace BrabeRio.ApiAuthorization.Attribute
                 throw new BizException("Sign missing", new { }, ErrorType.AppAuthorizationFailed);
             }
 
-            if (string.IsNullOrWhiteSpace(ts) || !long.TryParse(ts, out _))
+            if (string.IsNullOrWhiteSpace(ts) || !long.TryParse(ts, out var tsValue) || !IsFresh(tsValue))
             {
                 throw new BizException("Timestamp invalid", new { }, ErrorType.AppAuthorizationFailed);
             }
@@ -297,12 +302,28 @@ namespace BrabeRio.ApiAuthorization.Attribute
                 throw new BizException("Sign mismatch", new { }, ErrorType.AppAuthorizationFailed);
             }
 
+            // 记录已使用的 nonce，时间窗口内重放的请求被拒绝
+            var nonceKey = $"SignNonce_{appEntity.AppId}_{nonce}";
+            if (_mem.GetString(nonceKey) != null)
+            {
+                throw new BizException("Nonce replayed", new { }, ErrorType.AppAuthorizationFailed);
+            }
+            _mem.SetString(nonceKey, ts, new DistributedCacheEntryOptions
+            {
+                AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(2 * MaxTimestampSkewSeconds)
+            });
+
             return true;
+        }
+
+        private static bool IsFresh(long ts)
+        {
+            return Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ts) <= MaxTimestampSkewSeconds;
         }
 
         private static string ComputeBodySha256Hex(HttpRequest request)
         {
-            if (request.ContentLength == null || request.ContentLength == 0)
+            if (request.ContentLength == 0)
             {
                 return string.Empty;
             }
@@ -311,9 +332,14 @@ namespace BrabeRio.ApiAuthorization.Attribute
             request.Body.Position = 0;
             using (var ms = new MemoryStream())
             {
-                request.Body.CopyTo(ms);
+                request.Body.CopyToAsync(ms).GetAwaiter().GetResult();
                 var bytes = ms.ToArray();
                 request.Body.Position = 0;
+                // 分块传输的请求没有 ContentLength，读到空内容时与无 Body 相同
+                if (bytes.Length == 0)
+                {
+                    return string.Empty;
+                }
 
                 using (var sha = System.Security.Cryptography.SHA256.Create())
                 {
