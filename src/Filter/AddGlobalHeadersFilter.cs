@@ -22,7 +22,7 @@ namespace BrabeRio.ApiAuthorization.Filter
                 Name = "EncryptionVersion",
                 In = ParameterLocation.Header,
                 Required = false,
-                Schema = new OpenApiSchema { Type = "String" },
+                Schema = new OpenApiSchema { Type = "string" },
                 Description = "EncryptionVersion"
             });
 
@@ -31,7 +31,7 @@ namespace BrabeRio.ApiAuthorization.Filter
                 Name = "EncryptionIgnore",
                 In = ParameterLocation.Header,
                 Required = false,
-                Schema = new OpenApiSchema { Type = "String" },
+                Schema = new OpenApiSchema { Type = "string" },
                 Description = "EncryptionIgnore"
             });
         }

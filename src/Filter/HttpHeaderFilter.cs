@@ -4,14 +4,13 @@ using Swashbuckle.AspNetCore.SwaggerGen;
 namespace BrabeRio.ApiAuthorization.Filter
 {
     /// <summary>
-    /// Replaces the whole parameter list, so every route, query and body parameter collected
-    /// earlier is lost from that operation's document.
+    /// Adds the optional EncryptionVersion header after the parameters collected earlier.
     /// </summary>
     public class HttpHeaderFilter : IOperationFilter
     {
         public void Apply(OpenApiOperation operation, OperationFilterContext context)
         {
-            operation.Parameters = new List<OpenApiParameter>
+            operation.Parameters = new List<OpenApiParameter>(operation.Parameters ?? Enumerable.Empty<OpenApiParameter>())
             {
                 new OpenApiParameter
                 {

@@ -94,6 +94,13 @@ public sealed class SwaggerBasicAuthMiddleware
 
         string source = context.Connection.RemoteIpAddress?.ToString() ?? "unknown";
 
+        if (_options.RequireHttps && !IsHttps(context.Request))
+        {
+            // 明文 HTTP 上不质询凭据，避免 Basic 凭据以明文传输
+            context.Response.StatusCode = StatusCodes.Status403Forbidden;
+            return;
+        }
+
         if (IsBlocked(source))
         {
             await RejectAsync(context, source, "blocked");
@@ -115,6 +122,13 @@ public sealed class SwaggerBasicAuthMiddleware
         await _next(context);
     }
 
+
+    private bool IsHttps(HttpRequest request)
+    {
+        return request.IsHttps
+            || (_options.TrustForwardedProto
+                && string.Equals(request.Headers["X-Forwarded-Proto"].ToString(), "https", StringComparison.OrdinalIgnoreCase));
+    }
 
     private bool CredentialsMatch(string username, string password)
     {

@@ -62,6 +62,7 @@ public class SwaggerTests(ExampleHost host)
 
     [Theory]
     [InlineData("Development", "SwaggerAuthEnabled=false", "/api-docs/v1/swagger.json", null, HttpStatusCode.OK)]
+    [InlineData("Development", "SwaggerAuthRequireHttps=true", "/api-docs/v1/swagger.json", "swagger:example-password", HttpStatusCode.Forbidden)]
     [InlineData("Production", "", "/api-docs/index.html", "swagger:example-password", HttpStatusCode.NotFound)]
     [InlineData("Production", "EnableSwaggerInProduction=true", "/api-docs/index.html", "swagger:example-password", HttpStatusCode.OK)]
     [InlineData("Production", "EnableSwaggerInProduction=true;SwaggerAuthPassword=", "/swagger/v1/swagger.json", null, HttpStatusCode.NotFound)]
@@ -77,7 +78,7 @@ public class SwaggerTests(ExampleHost host)
     }
 
     [Fact]
-    public async Task UseVisionSwagger_ListsEveryDocument_AndHttpHeaderFilterReplacesTheParameters()
+    public async Task UseVisionSwagger_ListsEveryDocument_AndHttpHeaderFilterAddsItsHeaderToTheParameters()
     {
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseTestServer();
@@ -99,6 +100,6 @@ public class SwaggerTests(ExampleHost host)
         Assert.Contains("/swagger/one/swagger.json", ui);
         Assert.Contains("/swagger/two/swagger.json", ui);
         var parameters = (await Json(await client.GetAsync("/swagger/two/swagger.json")))["paths"]!["/ping"]!["get"]!["parameters"]!;
-        Assert.Equal(new[] { "EncryptionVersion" }, parameters.Select(p => (string)p["name"]!));
+        Assert.Equal(new[] { "q", "EncryptionVersion" }, parameters.Select(p => (string)p["name"]!));
     }
 }
