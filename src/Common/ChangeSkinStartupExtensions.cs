@@ -8,6 +8,7 @@ using Swashbuckle.AspNetCore.SwaggerUI;
 using BrabeRio.ApiAuthorization.MiddleWare;
 using BrabeRio.ApiAuthorization.Swagger;
 using BrabeRio.Core;
+using BrabeRio.Log.Manager;
 
 namespace BrabeRio.ApiAuthorization.Common
 {
@@ -188,9 +189,10 @@ namespace BrabeRio.ApiAuthorization.Common
                         // refresh inside each GenerateAsync call.
                         provider.RefreshMappings();
                     }
-                    catch
+                    catch (System.Exception ex)
                     {
-                        // 安全策略：生成失败不阻断应用启动
+                        // 安全策略：生成失败不阻断应用启动，只记录错误
+                        LogManager.Log.Error("皮肤映射生成失败", ex);
                     }
                     // Always reached after the catch, so a failed generation still leaves a
                     // working pipeline, but the mappings may be incomplete.

@@ -41,24 +41,23 @@ namespace BrabeRio.ApiAuthorization.Common
             try
             {
                 // Blocks on the async call because RefreshMappings is synchronous; a failed read
-                // yields an empty list, which clears every path mapping on this refresh.
+                // keeps the previous maps until the next successful refresh.
                 paths = _repo.GetAllPathsAsync().GetAwaiter().GetResult();
             }
             catch
             {
-                paths = Array.Empty<ChangePathInfoEntity>();
+                return;
             }
 
             IEnumerable<ChangeFieldInfoEntity> fields;
             try
             {
-                // Same as paths: a failed read empties the field maps rather than keeping the
-                // previous ones.
+                // Same as paths: a failed read keeps the previous maps.
                 fields = _repo.GetAllFieldsAsync().GetAwaiter().GetResult();
             }
             catch
             {
-                fields = Array.Empty<ChangeFieldInfoEntity>();
+                return;
             }
             // 如果配置允许，合并 AppContext.BaseDirectory/MappingDic/mappings.json 中的映射
             if (!_dbOnly)

@@ -98,7 +98,16 @@ public class SkinBodyMiddleware
         // streamed responses are sent only after the action finishes.
         using var memStream = new MemoryStream();
         context.Response.Body = memStream;
-        await _next(context);
+        try
+        {
+            await _next(context);
+        }
+        catch
+        {
+            // Outer error handlers write to the real response body, not the disposed buffer.
+            context.Response.Body = originalBody;
+            throw;
+        }
 
         memStream.Seek(0, SeekOrigin.Begin);
         // The reader disposes memStream at the end of scope, after the copy below has finished.
@@ -176,7 +185,7 @@ public class SkinBodyMiddleware
 
             request.Body.Position = 0;
         }
-        else if (IsJson(request.ContentType) && request.ContentLength > 0)
+        else if (IsJson(request.ContentType) && request.ContentLength != 0)
         {
             request.EnableBuffering();
             using (var reader = new StreamReader(request.Body, System.Text.Encoding.UTF8, false,-1, true))

@@ -1,11 +1,16 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Text;
 using BrabeRio.ApiAuthorization.Common;
+using BrabeRio.ApiAuthorization.MiddleWare;
 using BrabeRio.ApiAuthorization.Entities;
 using BrabeRio.ApiAuthorization.Interface;
 using BrabeRio.ApiAuthorization.Repositories;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OpenApi.Models;
@@ -71,7 +76,7 @@ public class SkinTests(ExampleHost host)
         Assert.Equal("skin-user", (string)result[SkinField("model")]![SkinField("userName")]!);
 
         // Signed over the names and values the client sent.
-        var parameters = new Dictionary<string, string> { [SkinField("package")] = "com.braberio.example", [SkinField("ts")] = "1700000000" };
+        var parameters = new Dictionary<string, string> { [SkinField("package")] = "com.braberio.example", [SkinField("ts")] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString() };
         parameters[SkinField("sign")] = Sign(parameters);
         var query = string.Join("&", parameters.Select(p => $"{p.Key}={p.Value}"));
         var signed = await Json(await _client.GetAsync(provider.MapPathToSkin("skinA", "/api/demo/sign") + "?" + query));
@@ -210,6 +215,35 @@ public class SkinTests(ExampleHost host)
         Assert.Null(provider.MapPathToRealByToPath("/api/demo/echo"));
         Assert.Null(provider.GetSkinByToPath("/nowhere"));
         Assert.Empty(provider.GetFieldMap("no-such-skin"));
+    }
+
+    private class FailingRepository : DispatchProxy
+    {
+        protected override object Invoke(MethodInfo? targetMethod, object?[]? args) => throw new TimeoutException("database timeout");
+    }
+
+    [Fact]
+    public void FailedRefresh_KeepsTheMappingsItHad()
+    {
+        new SkinMappingProvider(DispatchProxy.Create<IChangeMappingRepository, FailingRepository>(), new ConfigurationBuilder().Build()).RefreshMappings();
+
+        Assert.NotNull(Get<ISkinMappingProvider>().MapPathToSkin("skinA", "/api/demo/echo"));
+        Assert.NotEqual("userName", SkinField("userName"));
+    }
+
+    [Fact]
+    public async Task SkinBody_GivesTheResponseBodyBack_WhenALaterMiddlewareThrows()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseTestServer();
+        builder.Services.AddSingleton(Get<ISkinMappingProvider>());
+        await using var app = builder.Build();
+        app.UseExceptionHandler(error => error.Run(context => context.Response.WriteAsync("handled")));
+        app.UseMiddleware<SkinBodyMiddleware>();
+        app.Run(_ => throw new InvalidOperationException("later"));
+        await app.StartAsync();
+
+        Assert.Equal("handled", await (await app.GetTestClient().GetAsync("/")).Content.ReadAsStringAsync());
     }
 
     [Fact]
