@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using System;
+using System.Runtime.CompilerServices;
 using BrabeRio.ConfigBase;
 using BrabeRio.Log.Manager;
 using BrabeRio.Tools.Helper;
@@ -21,6 +22,8 @@ public class AlarmManager
     public static DateTime? GetLastAlarm => _lastAlarmDateTime;
     
     #region 推送微信异常
+    // One caller at a time, so concurrent alerts cannot all pass the check before the time is set.
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public static void PushGlobalWechat(string content)
     {
         try

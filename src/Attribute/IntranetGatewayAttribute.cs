@@ -83,9 +83,8 @@ namespace BrabeRio.ApiAuthorization.Attribute
             // will not equal the single configured value.
             var authorization = context.HttpContext.Request.Headers["Authorization"];
             var md5Key = context.HttpContext.Request.Headers["Md5Key"];
-            // ServerName is read from the response headers, not the request, so it is set only if
-            // earlier code added it.
-            var serverName = context.HttpContext.Response.Headers["ServerName"];
+            // ServerName names the internal caller that sent the request.
+            var serverName = context.HttpContext.Request.Headers["ServerName"];
             if (string.IsNullOrEmpty(authorization) || string.IsNullOrEmpty(md5Key))
             {
                 // The status is set before throwing so the 400 holds even if the exception handler

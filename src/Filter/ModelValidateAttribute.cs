@@ -33,9 +33,12 @@ namespace BrabeRio.ApiAuthorization.Filter
                         }
                     }
 
-                    // Stops after the first key, so only that key's errors are reported, even if
-                    // later keys have errors.
-                    break;
+                    // Stops after the first key that has errors, so only that key's errors are
+                    // reported, even if later keys have errors.
+                    if (sb.Length > 0)
+                    {
+                        break;
+                    }
                 }
 
                 context.Result = new JsonResult(ResultInfo.UnValidate(sb.ToString().TrimEnd(',')));

@@ -85,10 +85,20 @@ namespace BrabeRio.ApiAuthorization.Model
             return new ApiActionDescriptorModel()
             {
                 ActionName = this.ActionName,
+                ControllerName = this.ControllerName,
                 RequestIp = this.RequestIp,
                 HttpMethod = this.HttpMethod,
                 RequestPort = this.RequestPort,
                 ExecutTime = this.ExecutTime,
+                Operator = this.Operator,
+                OperaTime = this.OperaTime,
+                RequestBody = this.RequestBody,
+                QueryString = this.QueryString,
+                ResposeBody = this.ResposeBody,
+                ResposeStatusCode = this.ResposeStatusCode,
+                UserId = this.UserId,
+                RealIp = this.RealIp,
+                Headers = this.Headers,
             };
         }
     }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Reflection;
 using System.Text;
+using BrabeRio.ApiAuthorization.Model;
 using Microsoft.Extensions.Logging;
 using Xunit;
 using static BrabeRio.ApiAuthorization.Tests.ExampleHost;
@@ -123,7 +124,7 @@ public class FilterTests(ExampleHost host)
     }
 
     [Fact]
-    public async Task ModelValidate_ReturnsTheFirstKeysErrors()
+    public async Task ModelValidate_ReturnsTheFirstInvalidKeysErrors()
     {
         var response = await _client.PostAsync("/api/demo/echo", new StringContent("{\"age\":500}", Encoding.UTF8, "application/json"));
         var result = await Json(response);
@@ -131,6 +132,10 @@ public class FilterTests(ExampleHost host)
         Assert.Equal((int)ErrorType.ParameterException, (int)result["status"]!);
         var message = (string)result["msg"]!;
         Assert.True(message.Contains("UserName") ^ message.Contains("Age"), message);
+
+        // The valid tag key comes before the invalid UserName key.
+        var valid = await Json(await _client.PostAsync("/api/demo/echo?tag=t", new StringContent("{\"age\":5}", Encoding.UTF8, "application/json")));
+        Assert.Equal("The UserName field is required.", (string)valid["msg"]!);
     }
 
     [Fact]
@@ -145,5 +150,12 @@ public class FilterTests(ExampleHost host)
         Assert.Contains("\"QueryString\":\"?tag=logged\"", entry);
         Assert.Contains("\"userName\":\"logged-user\"", entry);
         Assert.Contains("\\\"UserName\\\":\\\"logged-user\\\"", entry);
+
+        var model = new ApiActionDescriptorModel
+        {
+            ActionName = "a", ControllerName = "c", RequestIp = "ip", HttpMethod = "m", RequestPort = "p", ExecutTime = 1, Operator = "o",
+            OperaTime = DateTime.UnixEpoch, RequestBody = "rb", QueryString = "q", ResposeBody = "sb", ResposeStatusCode = 2, UserId = "u", RealIp = "r", Headers = "h"
+        };
+        Assert.Equal(Newtonsoft.Json.JsonConvert.SerializeObject(model), Newtonsoft.Json.JsonConvert.SerializeObject(model.Clone()));
     }
 }
