@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Web;
 using log4net;
 using BrabeRio.ConfigBase;
 
@@ -173,7 +174,7 @@ namespace BrabeRio.ApiAuthorization.Unity
             Encoding responesEncoding, int timeOut, CookieContainer cookie)
         {
             var postData = dicPosData.Aggregate(string.Empty,
-                (current, item) => current + string.Format("{0}={1}&", item.Key, item.Value));
+                (current, item) => current + string.Format("{0}={1}&", HttpUtility.UrlEncode(item.Key, requestEncoding), HttpUtility.UrlEncode(item.Value, requestEncoding)));
 
             postData = postData.TrimEnd('&');
             return Post(url, postData, requestEncoding, responesEncoding, timeOut, cookie);

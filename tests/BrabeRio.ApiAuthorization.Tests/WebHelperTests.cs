@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Web;
 using BrabeRio.ApiAuthorization.Unity;
 using Xunit;
 
@@ -21,6 +22,8 @@ public class WebHelperTests
         Assert.Equal("GET ", WebHelper.GetRequest(url));
         Assert.Equal("POST a=1&b=2", WebHelper.Post(url, new Dictionary<string, string> { ["a"] = "1", ["b"] = "2" }, Encoding.UTF8), ignoreCase: true);
         Assert.Equal("POST raw", WebHelper.Post(url, "raw", Encoding.UTF8), ignoreCase: true);
+        var form = HttpUtility.ParseQueryString(WebHelper.Post(url, new Dictionary<string, string> { ["a b"] = "x&y=z+%é" }, Encoding.UTF8)[5..]);
+        Assert.Equal("x&y=z+%é", form["a b"]);
         Assert.Equal("POST {\"a\":1}", WebHelper.PostWithJson(url, "{\"a\":1}", Encoding.UTF8, Encoding.UTF8), ignoreCase: true);
         Assert.Equal("PUT {\"a\":1}", WebHelper.PutWithJson(url, "{\"a\":1}", Encoding.UTF8, Encoding.UTF8), ignoreCase: true);
         Assert.Equal("application/json", server.Requests.Last().ContentType);
