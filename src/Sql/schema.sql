@@ -68,7 +68,7 @@ BEGIN
         lastLoginTime DATETIME(6) NOT NULL,
         createTime DATETIME(6) NOT NULL,
         updateTime DATETIME(6) NOT NULL,
-        ip VARCHAR(15) NULL,
+        ip VARCHAR(45) NULL,
         country VARCHAR(10) NULL,
         email VARCHAR(50) NULL,
         mode VARCHAR(50) NULL,
@@ -79,6 +79,8 @@ BEGIN
         phoneNumber VARCHAR(50) NULL,
         isLogin TINYINT(1) NOT NULL DEFAULT 0,
         KEY IX_userinfo_imei2 (imei2, appId))');
+    -- Tables made before ip held IPv6 addresses get the wider column.
+    EXECUTE IMMEDIATE CONCAT('ALTER TABLE `', db, '`.userinfo MODIFY ip VARCHAR(45) NULL');
     EXECUTE IMMEDIATE CONCAT('CREATE TABLE IF NOT EXISTS `', db, '`.BindImei2Info (
         Id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
         IsDelete TINYINT(1) NOT NULL DEFAULT 0,

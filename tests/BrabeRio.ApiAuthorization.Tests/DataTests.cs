@@ -74,7 +74,7 @@ public class DataTests
         await repository.AddUserInfo(new UserInfoEntity
         {
             UserId = "user-1", Imei2 = imei2, OS = "android", Uuid = Guid.NewGuid().ToString(), AppId = 1001,
-            LastLoginTime = now, CreateTime = now, UpdateTime = now,
+            LastLoginTime = now, CreateTime = now, UpdateTime = now, Ip = "2001:db8:85a3::8a2e:370:7334",
             MemberNumber = MemberNumberGenerator.Instance.Generate(imei2).MemberNumber
         });
 

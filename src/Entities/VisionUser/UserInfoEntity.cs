@@ -73,7 +73,7 @@ namespace BrabeRio.ApiAuthorization.Entities.VisionUser
         [Column("updateTime")]
         public DateTime UpdateTime { get; set; }
 
-        [Column("ip", TypeName = "varchar(15)")]
+        [Column("ip", TypeName = "varchar(45)")]
         public string Ip { get; set; }
 
         /// <summary>
