@@ -36,10 +36,10 @@ namespace BrabeRio.ApiAuthorization.MiddleWare
             var apiEncryptionForceAttribute = context.GetEndpoint()?.Metadata?.GetMetadata<EncryptionForceAttribute>();
 
 
-            bool isEncryption = headers[InsideEncryptionIgnore] == "1" && apiEncryptionForceAttribute == null;
+            bool isEncryptionIgnored = headers[InsideEncryptionIgnore] == "1" && apiEncryptionForceAttribute == null;
 
 
-            if (apiEncryptionIgnoreAttribute == null && isEncryption == false)
+            if (apiEncryptionIgnoreAttribute == null && isEncryptionIgnored == false)
             {
                 try
                 {
@@ -95,7 +95,7 @@ namespace BrabeRio.ApiAuthorization.MiddleWare
             await next(context);
         }
 
-        // D-10 head-only 判定（不读 Body）
+        // head-only 判定（不读 Body）
         private static bool headerIsV2(HttpContext context) =>
             context.Request.Headers[EncryptionVersionKey] == "2.0.0";
 
