@@ -28,10 +28,10 @@ namespace BrabeRio.ApiAuthorization.Repositories.VisionAd
         {
             this.MemorySlidingExpiration = TimeSpan.FromMinutes(5);
             this.RedisSlidingExpiration = TimeSpan.FromMinutes(5);
-            this.DbConnectionFunc = DbConnectionFunc1;
+            this.DbConnectionFunc = GetShardConnectionString;
         }
 
-        private string DbConnectionFunc1(object shardStrategyIdentity, ShardStrategyTypeEnum shardStrategyTypeEnum)
+        private string GetShardConnectionString(object shardStrategyIdentity, ShardStrategyTypeEnum shardStrategyTypeEnum)
         {
             if (shardStrategyTypeEnum == ShardStrategyTypeEnum.MD5Hash2)
             {
