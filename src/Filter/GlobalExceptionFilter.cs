@@ -34,18 +34,18 @@ namespace BrabeRio.ApiAuthorization.Filter
                 }
                 // Checked after BizException, so a BadRequestException that also derives from
                 // BizException would get the BizException result without status 400.
-                if (context.Exception is BadRequestException bread)
+                if (context.Exception is BadRequestException badRequest)
                 {
                     // 对于BadRequestException类型的异常，设置状态码为400，并生成相应的错误响应结果
-                    context.Result = new JsonResult(ResultInfo<object>.Fail(bread.Status, bread.Message, bread.Model));
+                    context.Result = new JsonResult(ResultInfo<object>.Fail(badRequest.Status, badRequest.Message, badRequest.Model));
                     context.HttpContext.Response.StatusCode = StatusCodes.Status400BadRequest;
                     // 直接返回，不需要后续处理
                     return;
                 }
-                if (context.Exception is SingleDeviceException sing)
+                if (context.Exception is SingleDeviceException singleDevice)
                 {
                     // 对于SingleDeviceException类型的异常，设置状态码为200，并生成相应的错误响应结果
-                    context.Result = new JsonResult(ResultInfo<object>.Fail(sing.Status, sing.Message, sing.Model));
+                    context.Result = new JsonResult(ResultInfo<object>.Fail(singleDevice.Status, singleDevice.Message, singleDevice.Model));
                     // Sent as 200 so clients read the device conflict from the result body rather
                     // than from the HTTP status.
                     context.HttpContext.Response.StatusCode = StatusCodes.Status200OK;
