@@ -171,22 +171,22 @@ namespace BrabeRio.ApiAuthorization.Common
             // Empty segments are removed, so "/a//b/" becomes two segments and the result never
             // ends with a slash.
             string[] segs = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
-            var sb = new System.Collections.Generic.List<string>();
+            var codedSegments = new System.Collections.Generic.List<string>();
             foreach (string s in segs)
             {
                 // Route templates such as {id} are kept so that parameter binding still matches.
                 if (s.StartsWith("{") && s.EndsWith("}"))
                 {
-                    sb.Add(s);
+                    codedSegments.Add(s);
                 }
                 else
                 {
                     // Each segment is coded independently with the skin type and a "path" prefix,
                     // so a path segment and a field with the same text get different codes.
-                    sb.Add(CodeFor(type + ":path:" + s));
+                    codedSegments.Add(CodeFor(type + ":path:" + s));
                 }
             }
-            return "/" + string.Join("/", sb);
+            return "/" + string.Join("/", codedSegments);
         }
 
         private static string ObfuscateField(string type, string field)
