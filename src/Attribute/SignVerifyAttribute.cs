@@ -113,7 +113,7 @@ namespace BrabeRio.ApiAuthorization.Attribute
                 throw new BizException("(2)Privilege grant failed", new { }, ErrorType.AppAuthorizationFailed);
             }
 
-            AppEntity appEntity = new AppEntity();
+            AppEntity appEntity;
 
             var appidstr = nv["appid"];
 
@@ -158,9 +158,9 @@ namespace BrabeRio.ApiAuthorization.Attribute
                 enContent = string.Join("", nv.AllKeys.OrderBy(key => key).Select(key => nv[key]));
             }
             var preSign = (enContent + appEntity.MD5Key).ToLower();
-            var thisSign = Sign(preSign).ToLower();
+            var thisSign = Sign(preSign);
 
-            if (!reqSign.Equals(thisSign.ToLower()))
+            if (!reqSign.Equals(thisSign))
                 {
                 
                 _log.Error("签名后", thisSign);

@@ -47,10 +47,10 @@ namespace BrabeRio.ApiAuthorization.Filter
                 _descriptor.ControllerName = ((ControllerActionDescriptor)context.ActionDescriptor)?.ControllerName;
                 // This is the Host header value, not the client address; the client address is
                 // RealIp.
-                _descriptor.RequestIp = context.HttpContext.Request.Host.Host.ToString();
+                _descriptor.RequestIp = context.HttpContext.Request.Host.Host;
                 // Port is null when the Host header has none, and the string is then empty.
                 _descriptor.RequestPort = context.HttpContext.Request.Host.Port.ToString();
-                _descriptor.HttpMethod = context.HttpContext.Request.Method.ToString();
+                _descriptor.HttpMethod = context.HttpContext.Request.Method;
                 _descriptor.ExecutTime = _timer.ElapsedMilliseconds;
                 _descriptor.OperaTime = DateTime.Now;
                 _descriptor.QueryString = context.HttpContext.Request?.QueryString.ToString();

@@ -23,15 +23,11 @@ public class ChangeMappingRepository : IChangeMappingRepository, IScoped
     /// </summary>
     public async Task<IReadOnlyList<ChangePathInfoEntity>> GetAllPathsAsync()
     {
-        var list = await _pathRepo.GetListAsync(x => x.IsDelete == false);
-        // The result list is returned as it is when it is already read-only. Otherwise it is
-        // copied into a new List.
-        return list as IReadOnlyList<ChangePathInfoEntity> ?? new List<ChangePathInfoEntity>(list);
+        return await _pathRepo.GetListAsync(x => x.IsDelete == false);
     }
 
     public async Task<IReadOnlyList<ChangeFieldInfoEntity>> GetAllFieldsAsync()
     {
-        var list = await _fieldRepo.GetListAsync(x => x.IsDelete == false);
-        return list as IReadOnlyList<ChangeFieldInfoEntity> ?? new List<ChangeFieldInfoEntity>(list);
+        return await _fieldRepo.GetListAsync(x => x.IsDelete == false);
     }
 }

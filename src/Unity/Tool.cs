@@ -15,17 +15,15 @@ public static class Tool
    public static string WechatContentPost(string key,string content)
    {
       string url = "http://monitor.example/api/message/wechaty/type/slient";
-      var at = new List<object>();
       var data = new
       {
          content = content,
          key = key,
-         at = at,
+         at = new List<object>(),
          c = "telvodex"
       };
 
-      var s = WebHelper.PostWithJson(url,JsonConvert.SerializeObject(data),System.Text.Encoding.UTF8,System.Text.Encoding.UTF8);
-      return s;
+      return WebHelper.PostWithJson(url,JsonConvert.SerializeObject(data),System.Text.Encoding.UTF8,System.Text.Encoding.UTF8);
    }
 
 
