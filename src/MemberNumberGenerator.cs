@@ -141,10 +141,9 @@ public sealed class MemberNumberGenerator
             
             _lastTimestamp = timestamp;
             
-            // Shifts match the bit layout: 22 = 5 + 10 + 7, 17 = 10 + 7, and 7 for the sequence.
-            return ((timestamp - Twepoch) << 22)
-                   | (long)(_dataCenterId << 17)
-                   | (long)(_workerId << 7)
+            return ((timestamp - Twepoch) << (DataCenterIdBits + WorkerIdBits + SequenceBits))
+                   | (long)(_dataCenterId << (WorkerIdBits + SequenceBits))
+                   | (long)(_workerId << SequenceBits)
                    | _sequence;
         }
     }

@@ -155,7 +155,7 @@ public class ResultInfo<T>
 
         // A non-zero status with no message falls back to the enum name, so clients always get
         // some text.
-        if (string.IsNullOrEmpty(Message) && status != 0)
+        if (string.IsNullOrEmpty(Message) && status != ErrorType.None)
         {
             Message = status.ToString();
         }

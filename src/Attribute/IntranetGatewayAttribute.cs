@@ -89,7 +89,7 @@ namespace BrabeRio.ApiAuthorization.Attribute
             {
                 // The status is set before throwing so the 400 holds even if the exception handler
                 // keeps the existing status.
-                context.HttpContext.Response.StatusCode= 400;
+                context.HttpContext.Response.StatusCode= StatusCodes.Status400BadRequest;
                 throw new BadRequestException("非法请求", new { }, ErrorType.SystemError);
             }
 
@@ -97,7 +97,7 @@ namespace BrabeRio.ApiAuthorization.Attribute
             // given and is not used as a hash input here.
             if (!md5Key.Equals(_MD5Key) || !authorization.Equals(_authorization))
             {
-                context.HttpContext.Response.StatusCode = 400;
+                context.HttpContext.Response.StatusCode = StatusCodes.Status400BadRequest;
                 throw new BadRequestException("MD5错误", new { }, ErrorType.ParameterException);
             }
             if (!string.IsNullOrEmpty(serverName))
