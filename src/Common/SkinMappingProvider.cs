@@ -107,15 +107,15 @@ namespace BrabeRio.ApiAuthorization.Common
                     if (string.IsNullOrWhiteSpace(item.SourcePath) || string.IsNullOrWhiteSpace(item.ToPath)) continue;
                     // Later rows overwrite earlier ones for the same SourcePath, compared
                     // case-insensitively.
-                    dict[item.SourcePath] = item.ToPath!;
+                    dict[item.SourcePath] = item.ToPath;
                     // 全局反向索引（ToPath -> SourcePath），不区分大小写
-                    newToPathReverse.TryAdd(item.ToPath!, item.SourcePath);
+                    newToPathReverse.TryAdd(item.ToPath, item.SourcePath);
                     // skin-aware 索引，便于按 ToPath 找到对应 skin（多 skin 共享 ToPath 时以首个为准）
                     if (!string.IsNullOrWhiteSpace(g.Key))
                     {
                         // Rows under the empty-string skin are skipped here, so GetSkinByToPath
                         // never returns an empty skin name.
-                        newToPathTypeIndex.TryAdd(item.ToPath!, g.Key);
+                        newToPathTypeIndex.TryAdd(item.ToPath, g.Key);
                     }
                 }
                 newPathMap[g.Key ?? string.Empty] = dict;
@@ -128,7 +128,7 @@ namespace BrabeRio.ApiAuthorization.Common
                 foreach (var item in g)
                 {
                     if (string.IsNullOrWhiteSpace(item.SourceField) || string.IsNullOrWhiteSpace(item.ToField)) continue;
-                    dict[item.SourceField!] = item.ToField!;
+                    dict[item.SourceField] = item.ToField;
                 }
                 newFieldMap[g.Key ?? string.Empty] = dict;
             }

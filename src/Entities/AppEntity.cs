@@ -45,11 +45,8 @@ public class AppEntity : BaseEntity, IEntity<AIVisionMainDbContextLocator>
 	[Column]
 	public DateTime CreateTime { get; set; }
 
-	/// <summary>
-	/// Nullable but initialised with null!, so the starting value is null.
-	/// </summary>
 	[Column]
-	public string? WebShareUrl { get; set; } = null!;
+	public string? WebShareUrl { get; set; }
 
 	/// <summary>
 	/// 排序
@@ -58,10 +55,10 @@ public class AppEntity : BaseEntity, IEntity<AIVisionMainDbContextLocator>
 	public int Sort { get; set; }
 
 	[Column]
-	public string? Package { get; set; } = null!;
+	public string? Package { get; set; }
 
 	[Column]
-	public string? Company { get; set; } = null!;
+	public string? Company { get; set; }
 
 	[Column]
 	public bool? IsOffline { get; set; }
